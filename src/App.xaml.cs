@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using GalriRel.Installer.Services;
+using GalriRel.Installer.UI;
 
 namespace GalriRel.Installer;
 

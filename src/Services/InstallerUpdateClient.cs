@@ -24,7 +24,7 @@ public sealed class InstallerUpdateClient : IDisposable
     /// received.
     /// </summary>
     private const long MaxPackageBytes = 2_147_483_648;
-    private static readonly Uri BaseUri = new("https://updates.example/update/");
+    private static readonly Uri BaseUri = new($"https://{InstallerTrust.UpdateHost}{InstallerTrust.UpdatePathPrefix}");
     private readonly HttpClient _client;
     private readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
 
