@@ -35,9 +35,10 @@ public static class DotNetRuntimeService
         using HttpClient client = new(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = TimeSpan.FromMinutes(20) };
         using HttpResponseMessage response = await client.GetAsync(RuntimeUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
-        await using Stream source = await response.Content.ReadAsStreamAsync(cancellationToken);
-        await using FileStream destination = new(setupPath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true);
-        await source.CopyToAsync(destination, cancellationToken);
+        // The setup file is closed before it is verified and started.
+        await using (Stream source = await response.Content.ReadAsStreamAsync(cancellationToken))
+        await using (FileStream destination = new(setupPath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true))
+            await source.CopyToAsync(destination, cancellationToken);
 
         if (!AuthenticodeService.IsTrustedMicrosoftFile(setupPath)) throw new SecurityException("The downloaded .NET Runtime installer isn't trusted as a Microsoft-signed file.");
         ProcessStartInfo startInfo = new(setupPath, "/install /quiet /norestart") { UseShellExecute = true, Verb = "runas" };

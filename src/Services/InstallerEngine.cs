@@ -122,16 +122,17 @@ public sealed class InstallerEngine : IDisposable
                 WriteInstalledIndex(integrity);
                 if (!File.Exists(BrowserExecutable))
                     throw new InvalidDataException("GalriRel.exe is absent after installation.");
+                ValidateInstalledBinary(manifest.Version);
                 progress.Report(new InstallerProgress(InstallerStage.Registering,
                     InstallerLocalization.T("StageRegistering"), 88));
                 // The registered size is the sum of the manifest sizes. For example, files of
                 // 1,000 and 2,500 bytes register as 3,500 bytes.
                 ApplyIntegration(options, manifest.Version, integrity.Files.Sum(f => f.SizeBytes));
                 WriteReceipt(manifest.Version);
-                ValidateInstalledBinary(manifest.Version);
                 // The backup is dropped only after the receipt is written and the version check
-                // passes. Any throw before this point restores the backup.
-                if (Directory.Exists(backup)) Directory.Delete(backup, true);
+                // passes. Any throw before this point restores the backup, and a failed delete here
+                // keeps the new install.
+                TryDeleteDirectory(backup);
             }
             catch
             {
@@ -145,7 +146,9 @@ public sealed class InstallerEngine : IDisposable
         }
         finally
         {
-            try { if (Directory.Exists(transaction)) Directory.Delete(transaction, true); }
+            // The transaction is kept while it still holds a backup, so a failed restore loses no
+            // install.
+            try { if (Directory.Exists(transaction) && !Directory.Exists(backup)) Directory.Delete(transaction, true); }
             catch { }
         }
         progress.Report(new InstallerProgress(InstallerStage.Finishing, InstallerLocalization.T("StageReady"), 100));

@@ -20,9 +20,10 @@ public static class ShortcutService
         Directory.CreateDirectory(Path.GetDirectoryName(shortcutPath)!);
         var type = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("Windows Script Host is unavailable.");
         var shell = Activator.CreateInstance(type) ?? throw new InvalidOperationException("Unable to create Windows shortcut service.");
+        object? shortcut = null;
         try
         {
-            var shortcut = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, [shortcutPath]) ?? throw new InvalidOperationException("Unable to create the shortcut.");
+            shortcut = type.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, [shortcutPath]) ?? throw new InvalidOperationException("Unable to create the shortcut.");
             var shortcutType = shortcut.GetType();
             shortcutType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcut, [targetPath]);
             shortcutType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcut, [Path.GetDirectoryName(targetPath)!]);
@@ -30,10 +31,13 @@ public static class ShortcutService
             // ",0" selects the first icon resource inside the target file.
             shortcutType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcut, [$"{targetPath},0"]);
             shortcutType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
-            // Released explicitly so the COM objects do not stay alive until garbage collection.
-            if (Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
         }
-        finally { if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell); }
+        finally
+        {
+            // Released explicitly so the COM objects do not stay alive until garbage collection.
+            if (shortcut is not null && Marshal.IsComObject(shortcut)) Marshal.FinalReleaseComObject(shortcut);
+            if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
+        }
     }
 
     public static void DeleteAll()

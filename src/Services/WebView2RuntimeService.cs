@@ -39,7 +39,7 @@ public static class WebView2RuntimeService
                 var version = key?.GetValue("pv") as string;
                 // A missing or unparsable "pv" value, or a registry error, moves on to the next
                 // location.
-                if (Version.TryParse(version, out var parsed) && parsed > new Version(0, 0)) return version;
+                if (Version.TryParse(version, out var parsed) && parsed > new Version(0, 0, 0, 0)) return version;
             }
             catch { }
         }
