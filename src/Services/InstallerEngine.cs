@@ -61,7 +61,7 @@ public sealed class InstallerEngine : IDisposable
     public async Task<UpdateManifest> InstallLatestAsync(InstallerOptions options,
         IProgress<InstallerProgress> progress, CancellationToken cancellationToken)
     {
-        GalriRel.Installer.Services.InstallerLog.Write("Install started.");
+        InstallerLog.Write("Install started.");
         EnsureBrowserClosed();
         progress.Report(new InstallerProgress(InstallerStage.Preparing, InstallerLocalization.T("StagePreparing"), 3));
         StageMaintenanceCopy();
@@ -152,14 +152,14 @@ public sealed class InstallerEngine : IDisposable
             catch { }
         }
         progress.Report(new InstallerProgress(InstallerStage.Finishing, InstallerLocalization.T("StageReady"), 100));
-        GalriRel.Installer.Services.InstallerLog.Write("Install completed: " + manifest.Version);
+        InstallerLog.Write("Install completed: " + manifest.Version);
         return manifest;
     }
 
     public async Task UninstallAsync(bool removeUserData, IProgress<InstallerProgress> progress,
         CancellationToken cancellationToken)
     {
-        GalriRel.Installer.Services.InstallerLog.Write("Uninstall started.");
+        InstallerLog.Write("Uninstall started.");
         EnsureBrowserClosed();
         progress.Report(new InstallerProgress(InstallerStage.Uninstalling,
             InstallerLocalization.T("StageRemoveIntegration"), 20));
@@ -183,7 +183,7 @@ public sealed class InstallerEngine : IDisposable
         try { if (File.Exists(ReceiptPath)) File.Delete(ReceiptPath); } catch { }
         progress.Report(new InstallerProgress(InstallerStage.Uninstalling,
             InstallerLocalization.T("StageUninstallDone"), 100));
-        GalriRel.Installer.Services.InstallerLog.Write("Uninstall completed.");
+        InstallerLog.Write("Uninstall completed.");
     }
 
     public void LaunchBrowser()
@@ -243,11 +243,11 @@ public sealed class InstallerEngine : IDisposable
         var signaturePath = Path.Combine(staging, "integrity.json.sig");
         if (!File.Exists(integrityPath) || !File.Exists(signaturePath))
             throw new SecurityException("The package has no signed internal integrity manifest.");
-        var manifest = await File.ReadAllBytesAsync(integrityPath, token);
+        var integrityBytes = await File.ReadAllBytesAsync(integrityPath, token);
         var signature = await File.ReadAllBytesAsync(signaturePath, token);
-        if (!InstallerTrust.VerifyDetachedSignature(manifest, signature))
+        if (!InstallerTrust.VerifyDetachedSignature(integrityBytes, signature))
             throw new SecurityException("Invalid internal package signature.");
-        var integrity = JsonSerializer.Deserialize<IntegrityManifest>(manifest, _json)
+        var integrity = JsonSerializer.Deserialize<IntegrityManifest>(integrityBytes, _json)
             ?? throw new InvalidDataException("Unreadable internal integrity manifest.");
         // Checks schema 1, the exact product name, the version requested by the stable manifest,
         // and between 1 and 20,000 files.
@@ -364,9 +364,9 @@ public sealed class InstallerEngine : IDisposable
     {
         // The trailing separator makes the prefix test match whole folder names, so a root of
         // "...\payload" cannot accept a resolved "...\payload2\x.dll".
-        var base_ = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        var resolved = Path.GetFullPath(Path.Combine(base_, relative.Replace('/', Path.DirectorySeparatorChar)));
-        if (!resolved.StartsWith(base_, StringComparison.OrdinalIgnoreCase))
+        var rootPrefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var resolved = Path.GetFullPath(Path.Combine(rootPrefix, relative.Replace('/', Path.DirectorySeparatorChar)));
+        if (!resolved.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
             throw new SecurityException("Package path escapes staging directory.");
         return resolved;
     }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Security;
@@ -63,8 +64,8 @@ public static class WebView2RuntimeService
 
         // Authenticode is checked before the downloaded file is ever executed.
         if (!AuthenticodeService.IsTrustedMicrosoftFile(setupPath)) throw new SecurityException("The downloaded WebView2 installer isn't trusted as a Microsoft-signed file.");
-        var startInfo = new System.Diagnostics.ProcessStartInfo(setupPath, "/silent /install") { UseShellExecute = false, CreateNoWindow = true };
-        using var process = System.Diagnostics.Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start the WebView2 Runtime installer.");
+        var startInfo = new ProcessStartInfo(setupPath, "/silent /install") { UseShellExecute = false, CreateNoWindow = true };
+        using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start the WebView2 Runtime installer.");
         await process.WaitForExitAsync(cancellationToken);
         // A nonzero exit code is tolerated when the runtime is detected afterwards.
         if (process.ExitCode != 0 && GetInstalledVersion() is null) throw new InvalidOperationException($"WebView2 Runtime installation failed ({process.ExitCode}).");
