@@ -1,6 +1,3 @@
-using System.Windows;
-using GalriRel.Installer.UI;
-
 namespace GalriRel.Installer;
 
 /// <summary>
