@@ -148,8 +148,7 @@ public sealed class InstallerEngine : IDisposable
         {
             // The transaction is kept while it still holds a backup, so a failed restore loses no
             // install.
-            try { if (Directory.Exists(transaction) && !Directory.Exists(backup)) Directory.Delete(transaction, true); }
-            catch { }
+            if (!Directory.Exists(backup)) TryDeleteDirectory(transaction);
         }
         progress.Report(new InstallerProgress(InstallerStage.Finishing, InstallerLocalization.T("StageReady"), 100));
         InstallerLog.Write("Install completed: " + manifest.Version);
